@@ -1,0 +1,8 @@
+namespace setup
+{
+	partial class Installer1
+	{
+		#region Component Designer generated code
+		#endregion
+	}
+}
