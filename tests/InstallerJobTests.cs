@@ -1,0 +1,98 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Microsoft.Win32;
+using setup;
+using Xunit;
+
+namespace tests
+{
+    // The working directory, PATH and Mono's registry folder belong to the whole process, so the
+    // job tests stay in this one class, which xunit runs in turn.
+    public class InstallerJobTests
+    {
+        const string ClassKey = @"SYSTEM\CurrentControlSet\Control\Class\{63B1F11D-C727-4d95-8338-A3D7E3F40416}";
+        const string HardwareId = @"PCI\VEN_13FE&DEV_5572";
+        static readonly string[] DriverFiles =
+        {
+            @"C:\Windows\System32\APAXBus5400PropPage.dll",
+            @"C:\Windows\System32\drivers\APAXBUS5400.sys",
+            @"C:\Windows\System32\drivers\AdvApaxBusFilter.sys",
+        };
+
+        static InstallerJobTests()
+        {
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", NewFolder());
+            string stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs"));
+            Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        }
+
+        static string NewFolder()
+        {
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(path);
+            return path;
+        }
+
+        // Empties the class key, seeds the given instances (name, MatchingDeviceId, InfPath) and
+        // moves to a new working directory holding the old driver files.
+        static void Seed(params string[][] instances)
+        {
+            Registry.LocalMachine.DeleteSubKeyTree(ClassKey, false);
+            foreach (string[] instance in instances)
+            {
+                using (RegistryKey key = Registry.LocalMachine.CreateSubKey(ClassKey + @"\" + instance[0]))
+                {
+                    if (instance[1] != null) key.SetValue("MatchingDeviceId", instance[1]);
+                    key.SetValue("InfPath", instance[2]);
+                }
+            }
+            Directory.SetCurrentDirectory(NewFolder());
+            foreach (string file in DriverFiles) File.WriteAllText(file, "");
+        }
+
+        static void Touch(string oem)
+        {
+            File.WriteAllText(@"C:\Windows\inf\" + oem + ".inf", "");
+            File.WriteAllText(@"C:\Windows\inf\" + oem + ".PNF", "");
+        }
+
+        // Process.Start does not wait, so the stand-ins' log is polled until it holds the lines.
+        static string[] LogWith(params string[] expected)
+        {
+            string[] lines = new string[0];
+            for (int i = 0; i < 100 && !expected.All(e => lines.Contains(e)); i++)
+            {
+                Thread.Sleep(100);
+                if (File.Exists("stubs.log")) lines = File.ReadAllLines("stubs.log");
+            }
+            foreach (string e in expected) Assert.Contains(e, lines);
+            return lines;
+        }
+
+        const string Stop = "sc stop CODESYS Control RTE V3";
+        const string Remove = @"devcon /r remove PCI\VEN_13FE&DEV_5572";
+        const string AddNew = @"pnputil -i -a C:\Program Files\Advantech\ApaxDrv\APAXBUS5400.inf";
+
+        [Fact]
+        public void InstallRemovesTheFirstMatchingPackageAndAddsTheNewOne()
+        {
+            Seed(new[] { "0000", null, "oem3.inf" },
+                 new[] { "0001", @"PCI\VEN_8086&DEV_1234", "oem4.inf" },
+                 new[] { "0002", HardwareId.ToLowerInvariant(), "oem12.inf" },
+                 new[] { "0003", HardwareId, "oem13.inf" });
+            Touch("oem12");
+            Touch("oem13");
+
+            new Installer1().Install(new Hashtable());
+
+            LogWith(Stop, Remove, "pnputil -f -r oem12.inf", AddNew);
+            Assert.False(File.Exists(@"C:\Windows\inf\oem12.inf"));
+            Assert.False(File.Exists(@"C:\Windows\inf\oem12.PNF"));
+            Assert.True(File.Exists(@"C:\Windows\inf\oem13.inf"));
+            Assert.DoesNotContain(DriverFiles, File.Exists);
+        }
+    }
+}
