@@ -94,5 +94,34 @@ namespace tests
             Assert.True(File.Exists(@"C:\Windows\inf\oem13.inf"));
             Assert.DoesNotContain(DriverFiles, File.Exists);
         }
+
+        [Fact]
+        public void UninstallRemovesTheOldPackageWithoutAddingTheNewOne()
+        {
+            Seed(new[] { "0000", HardwareId, "oem7.inf" });
+            Touch("oem7");
+
+            new Installer1().Uninstall(new Hashtable());
+
+            string[] log = LogWith(Stop, Remove, "pnputil -f -r oem7.inf");
+            Assert.DoesNotContain(log, l => l.StartsWith("pnputil -i -a"));
+            Assert.False(File.Exists(@"C:\Windows\inf\oem7.inf"));
+            Assert.False(File.Exists(@"C:\Windows\inf\oem7.PNF"));
+            Assert.DoesNotContain(DriverFiles, File.Exists);
+        }
+
+        [Fact]
+        public void InstallFindsNoDeviceBeyondInstanceKey0009()
+        {
+            Seed(new[] { "0010", HardwareId, "oem9.inf" });
+            Touch("oem9");
+
+            new Installer1().Install(new Hashtable());
+
+            string[] log = LogWith(Stop, Remove, AddNew);
+            Assert.DoesNotContain(log, l => l.StartsWith("pnputil -f -r"));
+            Assert.True(File.Exists(@"C:\Windows\inf\oem9.inf"));
+            Assert.All(DriverFiles, f => Assert.True(File.Exists(f)));
+        }
     }
 }
