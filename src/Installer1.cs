@@ -64,14 +64,14 @@ namespace setup
             }
 
             // uninstall driver
-            System.Diagnostics.Process.Start("sc.exe", "stop \"CODESYS Control RTE V3\"");
-            System.Diagnostics.Process.Start("devcon.exe", "/r remove \"PCI\\VEN_13FE&DEV_5572\"");
+            System.Diagnostics.Process.Start("sc.exe", "stop \"CODESYS Control RTE V3\"").WaitForExit();
+            System.Diagnostics.Process.Start("devcon.exe", "/r remove \"PCI\\VEN_13FE&DEV_5572\"").WaitForExit();
             if (PCIRegPath != null)
             {
                 // Everything before the first dot is kept, so "oem12.inf" yields "oem12" for both
                 // the .inf and .PNF names.
                 string[] temp = PCIRegPath.Split('.');
-                System.Diagnostics.Process.Start("pnputil.exe", "-f -r " + temp[0] + ".inf");
+                System.Diagnostics.Process.Start("pnputil.exe", "-f -r " + temp[0] + ".inf").WaitForExit();
                 // File.Delete does not throw when the file is already absent, so a partly cleaned
                 // system is still handled.
                 System.IO.File.Delete(@"C:\Windows\inf\" + temp[0] + ".inf");
@@ -82,7 +82,7 @@ namespace setup
             }
 
             // install new driver
-            System.Diagnostics.Process.Start("pnputil.exe", "-i -a \"C:\\Program Files\\Advantech\\ApaxDrv\\" + "APAXBUS5400.inf\"");
+            System.Diagnostics.Process.Start("pnputil.exe", "-i -a \"C:\\Program Files\\Advantech\\ApaxDrv\\" + "APAXBUS5400.inf\"").WaitForExit();
         }
 
         public override void Uninstall(IDictionary stateSaver)
@@ -114,13 +114,13 @@ namespace setup
             }
 
             // uninstall driver
-            System.Diagnostics.Process.Start("sc.exe", "stop \"CODESYS Control RTE V3\"");
-            System.Diagnostics.Process.Start("devcon.exe", "/r remove \"PCI\\VEN_13FE&DEV_5572\"");
+            System.Diagnostics.Process.Start("sc.exe", "stop \"CODESYS Control RTE V3\"").WaitForExit();
+            System.Diagnostics.Process.Start("devcon.exe", "/r remove \"PCI\\VEN_13FE&DEV_5572\"").WaitForExit();
             // Driver files are deleted only when a matching instance supplied an InfPath.
             if (PCIRegPath != null)
             {
                 string[] temp = PCIRegPath.Split('.');
-                System.Diagnostics.Process.Start("pnputil.exe", "-f -r " + temp[0] + ".inf");
+                System.Diagnostics.Process.Start("pnputil.exe", "-f -r " + temp[0] + ".inf").WaitForExit();
                 System.IO.File.Delete(@"C:\Windows\inf\" + temp[0] + ".inf");
                 System.IO.File.Delete(@"C:\Windows\inf\" + temp[0] + ".PNF");
                 System.IO.File.Delete(@"C:\Windows\System32\APAXBus5400PropPage.dll");

@@ -1,8 +1,6 @@
 using System;
 using System.Collections;
 using System.IO;
-using System.Linq;
-using System.Threading;
 using Microsoft.Win32;
 using setup;
 using Xunit;
@@ -59,17 +57,10 @@ namespace tests
             File.WriteAllText(@"C:\Windows\inf\" + oem + ".PNF", "");
         }
 
-        // Process.Start does not wait, so the stand-ins' log is polled until it holds the lines.
-        static string[] LogWith(params string[] expected)
+        // Each tool is awaited, so when a job returns the stand-ins' log holds all its calls in order.
+        static void AssertLog(params string[] expected)
         {
-            string[] lines = new string[0];
-            for (int i = 0; i < 100 && !expected.All(e => lines.Contains(e)); i++)
-            {
-                Thread.Sleep(100);
-                if (File.Exists("stubs.log")) lines = File.ReadAllLines("stubs.log");
-            }
-            foreach (string e in expected) Assert.Contains(e, lines);
-            return lines;
+            Assert.Equal(expected, File.ReadAllLines("stubs.log"));
         }
 
         const string Stop = "sc stop CODESYS Control RTE V3";
@@ -88,7 +79,7 @@ namespace tests
 
             new Installer1().Install(new Hashtable());
 
-            LogWith(Stop, Remove, "pnputil -f -r oem12.inf", AddNew);
+            AssertLog(Stop, Remove, "pnputil -f -r oem12.inf", AddNew);
             Assert.False(File.Exists(@"C:\Windows\inf\oem12.inf"));
             Assert.False(File.Exists(@"C:\Windows\inf\oem12.PNF"));
             Assert.True(File.Exists(@"C:\Windows\inf\oem13.inf"));
@@ -103,8 +94,7 @@ namespace tests
 
             new Installer1().Uninstall(new Hashtable());
 
-            string[] log = LogWith(Stop, Remove, "pnputil -f -r oem7.inf");
-            Assert.DoesNotContain(log, l => l.StartsWith("pnputil -i -a"));
+            AssertLog(Stop, Remove, "pnputil -f -r oem7.inf");
             Assert.False(File.Exists(@"C:\Windows\inf\oem7.inf"));
             Assert.False(File.Exists(@"C:\Windows\inf\oem7.PNF"));
             Assert.DoesNotContain(DriverFiles, File.Exists);
@@ -118,8 +108,7 @@ namespace tests
 
             new Installer1().Install(new Hashtable());
 
-            string[] log = LogWith(Stop, Remove, AddNew);
-            Assert.DoesNotContain(log, l => l.StartsWith("pnputil -f -r"));
+            AssertLog(Stop, Remove, AddNew);
             Assert.True(File.Exists(@"C:\Windows\inf\oem9.inf"));
             Assert.All(DriverFiles, f => Assert.True(File.Exists(f)));
         }
