@@ -47,6 +47,7 @@ namespace setup
             {
                 KeyPath = @"SYSTEM\CurrentControlSet\Control\Class\{" + @"63B1F11D-C727-4d95-8338-A3D7E3F40416" + @"}\000" + index.ToString();
                 RegPath = Microsoft.Win32.Registry.LocalMachine;
+                if (subKey != null) subKey.Close();
                 subKey = RegPath.OpenSubKey(KeyPath);
                 if (subKey != null)
                 {
@@ -62,6 +63,7 @@ namespace setup
                     }
                 }
             }
+            if (subKey != null) subKey.Close();
 
             // uninstall driver
             System.Diagnostics.Process.Start("sc.exe", "stop \"CODESYS Control RTE V3\"").WaitForExit();
@@ -101,6 +103,7 @@ namespace setup
             {
                 KeyPath = @"SYSTEM\CurrentControlSet\Control\Class\{" + @"63B1F11D-C727-4d95-8338-A3D7E3F40416" + @"}\000" + index.ToString();
                 RegPath = Microsoft.Win32.Registry.LocalMachine;
+                if (subKey != null) subKey.Close();
                 subKey = RegPath.OpenSubKey(KeyPath);
                 if (subKey != null)
                 {
@@ -112,6 +115,7 @@ namespace setup
                     }
                 }
             }
+            if (subKey != null) subKey.Close();
 
             // uninstall driver
             System.Diagnostics.Process.Start("sc.exe", "stop \"CODESYS Control RTE V3\"").WaitForExit();
