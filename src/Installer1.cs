@@ -33,7 +33,7 @@ namespace setup
         {
             base.Install(stateSaver);
 
-            string PCIRegPath = null;
+            string infPath = null;
             string hwid = null;
 
             // Only the first matching instance key counts; the value set here is replaced on each
@@ -58,7 +58,7 @@ namespace setup
                     {
                         // InfPath holds the published file name, such as "oem12.inf"; it stays
                         // null when no instance matches.
-                        PCIRegPath = (string)subKey.GetValue("InfPath");
+                        infPath = (string)subKey.GetValue("InfPath");
                         break;
                     }
                 }
@@ -68,16 +68,16 @@ namespace setup
             // uninstall driver
             System.Diagnostics.Process.Start("sc.exe", "stop \"CODESYS Control RTE V3\"").WaitForExit();
             System.Diagnostics.Process.Start("devcon.exe", "/r remove \"PCI\\VEN_13FE&DEV_5572\"").WaitForExit();
-            if (PCIRegPath != null)
+            if (infPath != null)
             {
                 // Everything before the first dot is kept, so "oem12.inf" yields "oem12" for both
                 // the .inf and .PNF names.
-                string[] temp = PCIRegPath.Split('.');
-                System.Diagnostics.Process.Start("pnputil.exe", "-f -r " + temp[0] + ".inf").WaitForExit();
+                string[] infNameParts = infPath.Split('.');
+                System.Diagnostics.Process.Start("pnputil.exe", "-f -r " + infNameParts[0] + ".inf").WaitForExit();
                 // File.Delete does not throw when the file is already absent, so a partly cleaned
                 // system is still handled.
-                System.IO.File.Delete(@"C:\Windows\inf\" + temp[0] + ".inf");
-                System.IO.File.Delete(@"C:\Windows\inf\" + temp[0] + ".PNF");
+                System.IO.File.Delete(@"C:\Windows\inf\" + infNameParts[0] + ".inf");
+                System.IO.File.Delete(@"C:\Windows\inf\" + infNameParts[0] + ".PNF");
                 System.IO.File.Delete(@"C:\Windows\System32\APAXBus5400PropPage.dll");
                 System.IO.File.Delete(@"C:\Windows\System32\drivers\APAXBUS5400.sys");
                 System.IO.File.Delete(@"C:\Windows\System32\drivers\AdvApaxBusFilter.sys");
@@ -93,7 +93,7 @@ namespace setup
             // Install, minus the new package.
             base.Uninstall(stateSaver);
 
-            string PCIRegPath = null;
+            string infPath = null;
             string hwid = null;
 
             string KeyPath = @"SYSTEM\CurrentControlSet\Control\Class\{" + @"63B1F11D-C727-4d95-8338-A3D7E3F40416" + @"}\0000";
@@ -110,7 +110,7 @@ namespace setup
                     hwid = (string)subKey.GetValue("MatchingDeviceId");
                     if (hwid != null && string.Compare(hwid, "PCI\\VEN_13FE&DEV_5572", true) == 0)
                     {
-                        PCIRegPath = (string)subKey.GetValue("InfPath");
+                        infPath = (string)subKey.GetValue("InfPath");
                         break;
                     }
                 }
@@ -121,12 +121,12 @@ namespace setup
             System.Diagnostics.Process.Start("sc.exe", "stop \"CODESYS Control RTE V3\"").WaitForExit();
             System.Diagnostics.Process.Start("devcon.exe", "/r remove \"PCI\\VEN_13FE&DEV_5572\"").WaitForExit();
             // Driver files are deleted only when a matching instance supplied an InfPath.
-            if (PCIRegPath != null)
+            if (infPath != null)
             {
-                string[] temp = PCIRegPath.Split('.');
-                System.Diagnostics.Process.Start("pnputil.exe", "-f -r " + temp[0] + ".inf").WaitForExit();
-                System.IO.File.Delete(@"C:\Windows\inf\" + temp[0] + ".inf");
-                System.IO.File.Delete(@"C:\Windows\inf\" + temp[0] + ".PNF");
+                string[] infNameParts = infPath.Split('.');
+                System.Diagnostics.Process.Start("pnputil.exe", "-f -r " + infNameParts[0] + ".inf").WaitForExit();
+                System.IO.File.Delete(@"C:\Windows\inf\" + infNameParts[0] + ".inf");
+                System.IO.File.Delete(@"C:\Windows\inf\" + infNameParts[0] + ".PNF");
                 System.IO.File.Delete(@"C:\Windows\System32\APAXBus5400PropPage.dll");
                 System.IO.File.Delete(@"C:\Windows\System32\drivers\APAXBUS5400.sys");
                 System.IO.File.Delete(@"C:\Windows\System32\drivers\AdvApaxBusFilter.sys");
