@@ -39,16 +39,15 @@ namespace setup
             // Only the first matching instance key counts; the value set here is replaced on each
             // loop pass.
             string KeyPath = @"SYSTEM\CurrentControlSet\Control\Class\{" + @"63B1F11D-C727-4d95-8338-A3D7E3F40416" + @"}\0000";
-            Microsoft.Win32.RegistryKey RegPath = Microsoft.Win32.Registry.LocalMachine;
-            Microsoft.Win32.RegistryKey subKey = RegPath.OpenSubKey(KeyPath);
+            Microsoft.Win32.RegistryKey localMachine = Microsoft.Win32.Registry.LocalMachine;
+            Microsoft.Win32.RegistryKey subKey = localMachine.OpenSubKey(KeyPath);
             // The index is appended to "000", so only instance keys 0000 through 0009 are
             // examined.
             for (int index = 0; index < 10; index++)
             {
                 KeyPath = @"SYSTEM\CurrentControlSet\Control\Class\{" + @"63B1F11D-C727-4d95-8338-A3D7E3F40416" + @"}\000" + index.ToString();
-                RegPath = Microsoft.Win32.Registry.LocalMachine;
                 if (subKey != null) subKey.Close();
-                subKey = RegPath.OpenSubKey(KeyPath);
+                subKey = localMachine.OpenSubKey(KeyPath);
                 if (subKey != null)
                 {
                     hwid = (string)subKey.GetValue("MatchingDeviceId");
@@ -97,14 +96,13 @@ namespace setup
             string hwid = null;
 
             string KeyPath = @"SYSTEM\CurrentControlSet\Control\Class\{" + @"63B1F11D-C727-4d95-8338-A3D7E3F40416" + @"}\0000";
-            Microsoft.Win32.RegistryKey RegPath = Microsoft.Win32.Registry.LocalMachine;
-            Microsoft.Win32.RegistryKey subKey = RegPath.OpenSubKey(KeyPath);
+            Microsoft.Win32.RegistryKey localMachine = Microsoft.Win32.Registry.LocalMachine;
+            Microsoft.Win32.RegistryKey subKey = localMachine.OpenSubKey(KeyPath);
             for (int index = 0; index < 10; index++)
             {
                 KeyPath = @"SYSTEM\CurrentControlSet\Control\Class\{" + @"63B1F11D-C727-4d95-8338-A3D7E3F40416" + @"}\000" + index.ToString();
-                RegPath = Microsoft.Win32.Registry.LocalMachine;
                 if (subKey != null) subKey.Close();
-                subKey = RegPath.OpenSubKey(KeyPath);
+                subKey = localMachine.OpenSubKey(KeyPath);
                 if (subKey != null)
                 {
                     hwid = (string)subKey.GetValue("MatchingDeviceId");
